@@ -98,8 +98,8 @@ public class IDMOWAModule : IDMIISModule
                 {
                     log.appendDebugLine("Authentication not required");
                 }
-                IDMIISModule.logEvent(log);
             }
+            IDMIISModule.logEvent(log);
         }
         catch(System.Threading.ThreadAbortException e){
             log.appendLine(String.Format("Caught exception while processing request: {0}",e));
