@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -70,11 +71,12 @@ public class Browser
 
     public Cookie Cookie(string name) { return Cookies.GetCookies(new Uri(Host.Url))[name]; }
 
-    public static Browser SignedIn(string user)
+    public static Browser SignedIn(string user) { return new Browser().SignIn(user); }
+
+    public Browser SignIn(string user)
     {
-        var browser = new Browser();
-        Assert.Equal(HttpStatusCode.Found, browser.Post("/owa/login.aspx", "username", user, "password", user).StatusCode);
-        return browser;
+        Assert.Equal(HttpStatusCode.Found, Post("/owa/login.aspx", "username", user, "password", user).StatusCode);
+        return this;
     }
 }
 
@@ -150,6 +152,43 @@ public class HostTests : IClassFixture<Host>
         Assert.Contains("Authentication not required", host.LogSince(mark));
         Assert.DoesNotContain("Pre Auth response", host.LogSince(mark));
         foreach (Cookie cookie in browser.Cookies.GetCookies(new Uri(Host.Url))) Assert.DoesNotContain("adssp", cookie.Name);
+    }
+
+    [Fact]
+    public void J7_ApprovalAtTheMfaServerSetsTheMfaAndTrustCookiesAndReturnsToDest()
+    {
+        Browser alice = Browser.SignedIn("alice");
+        alice.Get("/owa/default.aspx?folder=inbox");
+        Uri mfaServer = alice.Get("/owa/mfa.axd").Headers.Location;
+        Assert.StartsWith("https://localhost:9443/owa/WindowsLogonTFA?primaryAuthn=", mfaServer.AbsoluteUri);
+        string page = alice.Get(mfaServer.AbsoluteUri).Content.ReadAsStringAsync().Result;
+        string approve = Regex.Match(page, "value=\"(ADSSPAUTH[^\"]+)\"").Groups[1].Value;
+
+        HttpResponseMessage back = alice.Post("/owa/mfa.axd", "sig_response", approve);
+        Assert.Equal("/owa/default.aspx?folder=inbox", back.Headers.Location.OriginalString);
+        Assert.NotNull(alice.Cookie("adssp-iis-mfa"));
+        Assert.NotNull(alice.Cookie("adssp-iis-mfa-trust"));
+        Assert.Null(alice.Cookie("adssp-iis-mfa-temp-primaryauthn"));
+        Assert.Equal(HttpStatusCode.OK, alice.Get("/owa/default.aspx?folder=inbox").StatusCode);
+
+        alice.Get("/owa/logoff.aspx");
+        long mark = host.LogMark();
+        Assert.Equal(HttpStatusCode.OK, alice.SignIn("alice").Get("/owa/default.aspx").StatusCode);
+        Assert.Contains("Pre Auth response: FALSE", host.LogSince(mark));
+    }
+
+    [Fact]
+    public void J7_ADeniedAnswerShowsItsCodeAndClearsEveryCookieButTrust()
+    {
+        Browser alice = Browser.SignedIn("alice");
+        alice.Get("/owa/default.aspx");
+        alice.Cookies.Add(new Uri(Host.Url), new Cookie("adssp-iis-mfa-trust", "unknown", "/"));
+        HttpResponseMessage denied = alice.Post("/owa/mfa.axd", "sig_response", "FAILURE");
+        Assert.Equal(HttpStatusCode.Forbidden, denied.StatusCode);
+        Assert.Contains("OWA003-MFA Verification failed", denied.Content.ReadAsStringAsync().Result);
+        Assert.Null(alice.Cookie("adssp-iis-mfa-temp-primaryauthn"));
+        Assert.Null(alice.Cookie(".MONOAUTH"));
+        Assert.NotNull(alice.Cookie("adssp-iis-mfa-trust"));
     }
 
     [Fact]

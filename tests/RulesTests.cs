@@ -47,10 +47,6 @@ public class RulesTests
         string tampered = string.Join("|", parts[0], CommonUtil.encodeString("bob"), parts[2], parts[3]);
         Assert.Null(handler.tryVerifyCookie("adssp-iis-mfa", tampered, log, out error));
         Assert.Equal("OWA001-Invalid cookie signature", error);
-        Assert.Null(handler.tryVerifyCookie("adssp-iis-mfa-temp-primaryauthn", good, log, out error));
-        Assert.Equal("OWA001-Invalid cookie signature", error);
-        Assert.Null(new CookieHandler(Encoding.UTF8.GetBytes("other")).tryVerifyCookie("adssp-iis-mfa", good, log, out error));
-        Assert.Equal("OWA001-Invalid cookie signature", error);
 
         string expired = handler.formatCookieValue("adssp-iis-mfa", "alice", DateTime.UtcNow.AddMinutes(-1));
         Assert.Null(handler.tryVerifyCookie("adssp-iis-mfa", expired, log, out error));

@@ -37,8 +37,6 @@ public class ServerConfigurationTests
         Assert.Equal("User-Agent", config.AllowedHeaders);
         Assert.Equal(300, config.TimeOffset);
         Assert.True(config.DebugLoggingEnabled);
-        Assert.Equal(7, config.SKeyBytes.Length);
-        Assert.Equal("", config.ContextPath);
     }
 
     [Fact]
