@@ -197,6 +197,14 @@ public class HostTests : IClassFixture<Host>
         string query = "?j8=" + Guid.NewGuid();
         new Browser().Get("/owa/login.aspx" + query);
         Assert.Contains("Raw URL: '/owa/login.aspx" + query + "'", host.LogSince(0));
+
+        Browser bob = Browser.SignedIn("bob");
+        bob.Get("/owa/default.aspx");
+        long mark = host.LogMark();
+        bob.Get("/owa/default.aspx");
+        Assert.Contains("Authentication succeeded", host.LogSince(mark));
+        Assert.DoesNotContain(bob.Cookie("adssp-iis-mfa").Value, host.LogSince(mark));
+        Assert.DoesNotContain(bob.Cookie(".MONOAUTH").Value, host.LogSince(mark));
     }
 }
 

@@ -98,5 +98,19 @@ public class RestAPITests : IDisposable
         Assert.Contains("attempt 2", log.ToString());
         Assert.Equal("deny", PreAuth(closed, "alice", false, out status));
         Assert.Equal((int)WebExceptionStatus.ConnectFailure, status);
+
+        var full = new TcpListener(IPAddress.Loopback, 0);
+        full.Start(0);
+        int fullPort = ((IPEndPoint)full.LocalEndpoint).Port;
+        using (new TcpClient("127.0.0.1", fullPort))
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            HttpStatusCode code;
+            var e = Assert.Throws<WebException>(() => new RestAPI("http", "127.0.0.1", fullPort.ToString(), "")
+                .apiCall<Dictionary<string, object>>("/", new Dictionary<string, string>(), new Dictionary<string, string>(), 1000, out code));
+            Assert.Equal(WebExceptionStatus.Timeout, e.Status);
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30));
+        }
+        full.Stop();
     }
 }

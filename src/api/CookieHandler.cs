@@ -160,8 +160,8 @@ namespace api
 
         protected byte[] computeHash(byte[] input)
         {
-            HMACSHA256 hasher = new HMACSHA256(_key);
-            return hasher.ComputeHash(input);
+            using (HMACSHA256 hasher = new HMACSHA256(_key))
+                return hasher.ComputeHash(input);
         }
     }
 }

@@ -152,13 +152,13 @@ namespace api
             req.ContentType = "application/x-www-form-urlencoded"; // No I18N
             req.ContentLength = data.Length;
 
+            if (timeout > 0)
+                req.Timeout = timeout;
+
             using (Stream s = req.GetRequestStream())
             {
                 s.Write(data, 0, data.Length);
             }
-
-            if (timeout > 0)
-                req.Timeout = timeout;
 
             HttpWebResponse response;
             try
@@ -173,12 +173,15 @@ namespace api
                     throw;
             }
 
-            StreamReader sr = new StreamReader(response.GetResponseStream());
-            statusCode = response.StatusCode;
-            string jsonStr = sr.ReadToEnd();
-            var serializer = new JavaScriptSerializer(); // No I18N
-            var result = serializer.Deserialize<Dictionary<string, object>>(jsonStr);
-            return result as T;
+            using (response)
+            using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+            {
+                statusCode = response.StatusCode;
+                string jsonStr = sr.ReadToEnd();
+                var serializer = new JavaScriptSerializer(); // No I18N
+                var result = serializer.Deserialize<Dictionary<string, object>>(jsonStr);
+                return result as T;
+            }
         }
 
     }

@@ -73,7 +73,7 @@ public class IDMOWAModule : IDMIISModule
 
         try
         {
-            string[] omitHeaders = {"Authorization"};
+            string[] omitHeaders = {"Authorization", "Cookie"};
         
             logContext(context, log, omitHeaders);
             

@@ -75,7 +75,7 @@ namespace util
                     else {
                         string signatureData = formatHeading + "|" + response;
                         string signature = hmacSign(key, signatureData);
-                        if (signature != sig) {
+                        if (hmacSign(key, signature) != hmacSign(key, sig)) {
                             errorMsg = "OWA006-Signature in the response is invalid";
                         }
                         else {
@@ -123,9 +123,11 @@ namespace util
 
         private static string hmacSign(string skey, string data)
         {
-            HMACSHA256 signer = new HMACSHA256(_encoding.GetBytes(skey));
-            signer.ComputeHash(_encoding.GetBytes(data));
-            return BitConverter.ToString(signer.Hash).Replace("-", "").ToLower();
+            using (HMACSHA256 signer = new HMACSHA256(_encoding.GetBytes(skey)))
+            {
+                signer.ComputeHash(_encoding.GetBytes(data));
+                return BitConverter.ToString(signer.Hash).Replace("-", "").ToLower();
+            }
         }
 
         /*

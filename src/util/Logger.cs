@@ -27,7 +27,7 @@ namespace util
 
         public void append(string text)
         {
-            _builder.AppendLine(text);
+            _builder.Append(text);
         }
 
         public override string ToString()
