@@ -65,15 +65,15 @@ namespace api
                 return false;
             }
 
-            string cookieass = cookie.Value;
-            if (String.IsNullOrEmpty(cookieass))
+            string cookieValue = cookie.Value;
+            if (String.IsNullOrEmpty(cookieValue))
             {
                 log.appendLine("Cookie is not valid");
                 return false;
             }
 
             string errormsg;
-            string verifiedUsername = tryVerifyCookie(_cookieName, cookieass, log, out errormsg);
+            string verifiedUsername = tryVerifyCookie(_cookieName, cookieValue, log, out errormsg);
             if (verifiedUsername == null) {
                 return false;
             } else if (verifiedUsername == username) {

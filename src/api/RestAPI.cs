@@ -23,7 +23,7 @@ namespace api
         /*
         * Restapi constructor takes host,portnumber and path as arguments
         */
-        public RestAPI(string url_sheme,string host, string portnumber, string contextpath) : this(url_sheme,host, portnumber, contextpath, "ADSSPOWA-1.0")
+        public RestAPI(string url_scheme,string host, string portnumber, string contextpath) : this(url_scheme,host, portnumber, contextpath, "ADSSPOWA-1.0")
         {
             
         }
@@ -37,7 +37,7 @@ namespace api
             this.user_agent = user_agent;
         }
 
-        public string preAuthenticateUser(HttpRequest req, string username, Logger log, bool failopen, HttpCookie trustCookiie, string allowedHeaders, string version, out int status) {
+        public string preAuthenticateUser(HttpRequest req, string username, Logger log, bool failopen, HttpCookie trustCookie, string allowedHeaders, string version, out int status) {
 
             var parameters = new Dictionary<string, string>();
             user_agent = req.UserAgent;
@@ -48,8 +48,8 @@ namespace api
             parameters["domain"] = CommonUtil.encodeString(exactDomain);
             parameters["loginName"] = CommonUtil.encodeString(exactUsername);
             parameters["version"] = version;
-            if (trustCookiie != null)
-                parameters["ADSSPTrustCookie"] = trustCookiie.Value;
+            if (trustCookie != null)
+                parameters["ADSSPTrustCookie"] = trustCookie.Value;
 
 
             log.appendLine(String.Format("INFO: allowedHeaders ::  {0}", allowedHeaders));

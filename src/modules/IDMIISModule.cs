@@ -31,7 +31,7 @@ public abstract class IDMIISModule : IHttpModule
     public abstract void initializeApplicationEventHandlers(HttpApplication application);
     public abstract string settingsKeyPath { get; }
     public abstract ServerConfiguration config { get; }
-    protected ServerConfiguration property_config;
+    protected ServerConfiguration _config;
     #endregion
 
     public abstract bool shouldRequestedResourceLogOff(HttpContext context, Logger log);
@@ -180,28 +180,28 @@ public abstract class IDMIISModule : IHttpModule
         if (logonuserUsername != null)
         {
             int slashPos = logonuserUsername.IndexOf('\\');
-            int atrate = logonuserUsername.IndexOf('@');
-            if (atrate == -1 && slashPos != -1)
+            int atPos = logonuserUsername.IndexOf('@');
+            if (atPos == -1 && slashPos != -1)
             {
                 exactUsername = logonuserUsername.Substring(slashPos + 1);
                 extractedDomain = logonuserUsername.Substring(0, slashPos);
             }
-            else if (atrate != -1 && slashPos == -1)
+            else if (atPos != -1 && slashPos == -1)
             {
-                exactUsername = logonuserUsername.Substring(0,atrate);
-                extractedDomain = logonuserUsername.Substring(atrate + 1);
+                exactUsername = logonuserUsername.Substring(0,atPos);
+                extractedDomain = logonuserUsername.Substring(atPos + 1);
             }
-            else if (atrate != -1 && slashPos != -1)
+            else if (atPos != -1 && slashPos != -1)
             {
-                if (slashPos < atrate)
+                if (slashPos < atPos)
                 {
                     exactUsername = logonuserUsername.Substring(slashPos + 1);
                     extractedDomain = logonuserUsername.Substring(0, slashPos);
                 }
                 else
                 {
-                    exactUsername = logonuserUsername.Substring(0, atrate);
-                    extractedDomain = logonuserUsername.Substring(atrate + 1);
+                    exactUsername = logonuserUsername.Substring(0, atPos);
+                    extractedDomain = logonuserUsername.Substring(atPos + 1);
                 }
             } 
             else

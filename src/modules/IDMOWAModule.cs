@@ -50,9 +50,9 @@ public class IDMOWAModule : IDMIISModule
         {
             // lock this instance during normal execution to keep config from being null during initializeOnce()
             lock (this)
-                if (this.property_config == null )
-                     this.property_config = new ServerConfiguration(settingsKeyPath);
-            return this.property_config;
+                if (this._config == null )
+                     this._config = new ServerConfiguration(settingsKeyPath);
+            return this._config;
         }
     }
     #endregion
@@ -128,8 +128,8 @@ public class IDMOWAModule : IDMIISModule
         string appname = CommonUtil.getCurrentAppName(context.Request);
         log.appendLine("App Name : "+appname);
         string res;
-        int responsescode;
-        res = _client.preAuthenticateUser(context.Request, username, log, this.config.BypassMFAOnConnectionError == "true", cookie, this.config.AllowedHeaders, this.config.Version, out responsescode);
+        int responseCode;
+        res = _client.preAuthenticateUser(context.Request, username, log, this.config.BypassMFAOnConnectionError == "true", cookie, this.config.AllowedHeaders, this.config.Version, out responseCode);
         if (res == "FALSE") {
             log.appendLine("User bypassing secondary authentication");
             _cookieHandler.setCookie(context, username);
@@ -138,7 +138,7 @@ public class IDMOWAModule : IDMIISModule
         HttpCookie primaryAuthenticationCookie = context.Request.Cookies["adssp-iis-mfa-temp-primaryauthn"];    
         if(primaryAuthenticationCookie == null){
             log.appendLine("Going to create Primary Authentication Cookie");   
-            setPrimaryAuthnCookie(context, username, responsescode);
+            setPrimaryAuthnCookie(context, username, responseCode);
         }
         string logonUri = "/" + this.config.MfaRedirectUrl;
         log.appendLine("Authentication failed; redirecting to " + logonUri);
