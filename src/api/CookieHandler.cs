@@ -124,7 +124,7 @@ namespace api
                 throw new Exception("OWA002-Expired cookie");
 
             log.appendDebugLine(string.Format("Cookie valid until {0}",
-                new DateTime(1970, 1, 1).AddSeconds(expiresUnixTime)));
+                CommonUtil.unixTimeToDateTime(expiresUnixTime)));
 
             return username;
         }

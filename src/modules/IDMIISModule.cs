@@ -102,7 +102,7 @@ public abstract class IDMIISModule : IHttpModule
     {
         CommonUtil.debugLogging = config.DebugLoggingEnabled;
         _cookieHandler = new CookieHandler(this.config.SKeyBytes);
-        using (Microsoft.Win32.RegistryKey applicationRegistryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\EVDEZA Corp\ADSelfService Plus IIS MFA Module"))
+        using (Microsoft.Win32.RegistryKey applicationRegistryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(settingsKeyPath))
         {
             _client = new RestAPI("https", applicationRegistryKey.GetValue("ServerName", "").ToString(), applicationRegistryKey.GetValue("PortNumber", "").ToString(), applicationRegistryKey.GetValue("ContextPath", "").ToString());
         }

@@ -135,7 +135,7 @@ public class IDMOWAModule : IDMIISModule
             _cookieHandler.setCookie(context, username);
             return true;
         }
-        HttpCookie primaryAuthenticationCookie = context.Request.Cookies["adssp-iis-mfa-temp-primaryauthn"];    
+        HttpCookie primaryAuthenticationCookie = context.Request.Cookies[CookieHandler.ADSSP_IIS_MFA_TEMP_PRIMARY_AUTHN_COOKIE];    
         if(primaryAuthenticationCookie == null){
             log.appendLine("Going to create Primary Authentication Cookie");   
             setPrimaryAuthnCookie(context, username, responseCode);
@@ -155,7 +155,7 @@ public class IDMOWAModule : IDMIISModule
             throw new Exception("No user");
         
 
-        long epoch = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
+        long epoch = CommonUtil.dateTimeToUnixTime(DateTime.UtcNow);
 
 
         var authparams = new Dictionary<string,string>{
@@ -167,9 +167,9 @@ public class IDMOWAModule : IDMIISModule
 
         string canonicalData = CommonUtil.canonicalizeParams(authparams);
 
-        string formattedCookieValue = _cookieHandler.formatCookieValue("adssp-iis-mfa-temp-primaryauthn", canonicalData, DateTime.UtcNow.AddMinutes(5));
+        string formattedCookieValue = _cookieHandler.formatCookieValue(CookieHandler.ADSSP_IIS_MFA_TEMP_PRIMARY_AUTHN_COOKIE, canonicalData, DateTime.UtcNow.AddMinutes(5));
 
-        HttpCookie primaryAuthncookie = new HttpCookie("adssp-iis-mfa-temp-primaryauthn", formattedCookieValue);
+        HttpCookie primaryAuthncookie = new HttpCookie(CookieHandler.ADSSP_IIS_MFA_TEMP_PRIMARY_AUTHN_COOKIE, formattedCookieValue);
         primaryAuthncookie.HttpOnly = true;
         primaryAuthncookie.Secure = true; //cookie should only be sent over https if it is https.
 
