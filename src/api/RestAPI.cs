@@ -68,7 +68,6 @@ namespace api
             {
                 try
                 {
-                    var status_string = null as string;
                     String path = "/owa/RestAPI/WindowsLogonTFA"; // No I18N
                     if (!String.IsNullOrEmpty(contextpath))
                         path = contextpath + path;
@@ -80,7 +79,7 @@ namespace api
                     //OvercomingtransientHTTPErrors - https://docs.microsoft.com/en-us/azure/architecture/best-practices/transient-faults
                     HttpStatusCode statusCode;
                     var result = apiCall<Dictionary<string, object>>(path, parameters, headers, timeout, out statusCode);
-                    status_string = (string)result["status"];
+                    string status_string = (string)result["status"];
                     if (String.IsNullOrEmpty(status_string))
                         throw new Exception("result element missing or empty");
 

@@ -39,7 +39,7 @@ namespace api
         public ServerConfiguration(string configurationKeyPath = "SOFTWARE\\EVDEZA Corp\\ADSelfService Plus IIS MFA Module")
         {
             
-            using (RegistryKey configurationRegistryKey = Registry.LocalMachine.OpenSubKey(@configurationKeyPath))
+            using (RegistryKey configurationRegistryKey = Registry.LocalMachine.OpenSubKey(configurationKeyPath))
             {
                 // A missing key leaves every property null, so the checks below throw and report
                 // ServerName first.

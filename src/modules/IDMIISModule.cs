@@ -143,11 +143,7 @@ public abstract class IDMIISModule : IHttpModule
     
     protected virtual string getUsernameIfAuthenticationRequired(HttpContext context, Logger log)
     {
-        string username = getAuthenticatedUsername(context, log);
-        if (username == null)
-            return null;
-
-        return username;
+        return getAuthenticatedUsername(context, log);
     }
 
     protected string getAuthenticatedUsername(HttpContext context, Logger log)

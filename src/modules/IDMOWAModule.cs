@@ -117,9 +117,7 @@ public class IDMOWAModule : IDMIISModule
         
     protected virtual bool isMfaAuthenticatedRequest(HttpContext context, string username, Logger log)
     {
-        if (!_cookieHandler.verifyRequest(context, username, log))
-            return false;
-        return true;
+        return _cookieHandler.verifyRequest(context, username, log);
     }
 
     protected virtual bool mfaAuthenticateRequest(HttpContext context, string username, Logger log)
@@ -127,9 +125,8 @@ public class IDMOWAModule : IDMIISModule
         HttpCookie cookie = context.Request.Cookies["adssp-iis-mfa-trust"];
         string appname = CommonUtil.getCurrentAppName(context.Request);
         log.appendLine("App Name : "+appname);
-        string res;
         int responseCode;
-        res = _client.preAuthenticateUser(context.Request, username, log, this.config.BypassMFAOnConnectionError == "true", cookie, this.config.AllowedHeaders, this.config.Version, out responseCode);
+        string res = _client.preAuthenticateUser(context.Request, username, log, this.config.BypassMFAOnConnectionError == "true", cookie, this.config.AllowedHeaders, this.config.Version, out responseCode);
         if (res == "FALSE") {
             log.appendLine("User bypassing secondary authentication");
             _cookieHandler.setCookie(context, username);

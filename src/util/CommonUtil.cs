@@ -96,14 +96,14 @@ namespace util
                                         string[] trustCookieSpec = trustCookieVal.Split(':');
                                         if (trustCookieSpec.Length == 4) {
                                             HttpCookie tc = new HttpCookie("adssp-iis-mfa-trust",trustCookieSpec[0]);
-                                            tc.Expires = (DateTime.UtcNow).AddSeconds(System.Convert.ToDouble(trustCookieSpec[1]));
-                                            tc.Secure = System.Convert.ToBoolean(trustCookieSpec[2]);
+                                            tc.Expires = DateTime.UtcNow.AddSeconds(Convert.ToDouble(trustCookieSpec[1]));
+                                            tc.Secure = Convert.ToBoolean(trustCookieSpec[2]);
                                             tc.Path = trustCookieSpec[3];
                                             context.Response.SetCookie(tc);
                                         }
                                     }
 
-                                    long timeDiff = System.Math.Abs((totalSeconds - time));
+                                    long timeDiff = Math.Abs(totalSeconds - time);
                                     if (totalSeconds > time && timeDiff > timeOffset)
                                     {
                                         // Response received by IIS is after the time AM sent

@@ -6,7 +6,7 @@ namespace util
     {
         public Logger()
         {
-            _builder = new System.Text.StringBuilder();
+            _builder = new StringBuilder();
         }
 
         public void appendDebugLine(string line)
@@ -35,6 +35,6 @@ namespace util
             return _builder.ToString();
         }
 
-        private System.Text.StringBuilder _builder;
+        private StringBuilder _builder;
     }
 }
