@@ -87,14 +87,14 @@ public class HostTests : IClassFixture<Host>
     public HostTests(Host host) { this.host = host; }
 
     [Fact]
-    public void J1_TheHostLoadsTheModule()
+    public void TheHostLoadsTheModule()
     {
         Assert.Equal(HttpStatusCode.OK, new Browser().Get("/owa/login.aspx").StatusCode);
         Assert.Contains("ADSSP IIS Module::Init completed successfully", host.LogSince(0));
     }
 
     [Fact]
-    public void J2_PreAuthenticationSetsTheMfaCookieOrRedirectsToTheMfaPage()
+    public void PreAuthenticationSetsTheMfaCookieOrRedirectsToTheMfaPage()
     {
         Browser bob = Browser.SignedIn("bob");
         HttpResponseMessage inbox = bob.Get("/owa/default.aspx");
@@ -110,7 +110,7 @@ public class HostTests : IClassFixture<Host>
     }
 
     [Fact]
-    public void J4_TheMfaCookieSkipsTheMfaServerUnlessTampered()
+    public void TheMfaCookieSkipsTheMfaServerUnlessTampered()
     {
         Browser bob = Browser.SignedIn("bob");
         bob.Get("/owa/default.aspx");
@@ -129,7 +129,7 @@ public class HostTests : IClassFixture<Host>
     }
 
     [Fact]
-    public void J5_LogoffExpiresTheMfaCookie()
+    public void LogoffExpiresTheMfaCookie()
     {
         Browser bob = Browser.SignedIn("bob");
         bob.Get("/owa/default.aspx");
@@ -141,7 +141,7 @@ public class HostTests : IClassFixture<Host>
     }
 
     [Fact]
-    public void J6_RequestsWithoutASignedInUserPassUntouched()
+    public void RequestsWithoutASignedInUserPassUntouched()
     {
         var browser = new Browser();
         HttpResponseMessage response = browser.Get("/owa/default.aspx");
@@ -155,7 +155,7 @@ public class HostTests : IClassFixture<Host>
     }
 
     [Fact]
-    public void J7_ApprovalAtTheMfaServerSetsTheMfaAndTrustCookiesAndReturnsToDest()
+    public void ApprovalAtTheMfaServerSetsTheMfaAndTrustCookiesAndReturnsToDest()
     {
         Browser alice = Browser.SignedIn("alice");
         alice.Get("/owa/default.aspx?folder=inbox");
@@ -178,7 +178,7 @@ public class HostTests : IClassFixture<Host>
     }
 
     [Fact]
-    public void J7_ADeniedAnswerShowsItsCodeAndClearsEveryCookieButTrust()
+    public void ADeniedAnswerShowsItsCodeAndClearsEveryCookieButTrust()
     {
         Browser alice = Browser.SignedIn("alice");
         alice.Get("/owa/default.aspx");
@@ -192,7 +192,7 @@ public class HostTests : IClassFixture<Host>
     }
 
     [Fact]
-    public void J8_EachRequestsLinesGoToTheLog()
+    public void EachRequestsLinesGoToTheLog()
     {
         string query = "?j8=" + Guid.NewGuid();
         new Browser().Get("/owa/login.aspx" + query);
@@ -217,7 +217,7 @@ public class MissingSettingTests : IClassFixture<HostWithoutSecretKey>
     public MissingSettingTests(HostWithoutSecretKey host) { this.host = host; }
 
     [Fact]
-    public void J1_AMissingRequiredValueStopsInit()
+    public void AMissingRequiredValueStopsInit()
     {
         new Browser().Get("/owa/login.aspx");
         Assert.Contains("configuration incomplete or missing:  SecretKey", host.LogSince(0));

@@ -7,7 +7,7 @@ using modules;
 using util;
 using Xunit;
 
-// The rules that the module's jobs rest on: user names, canonical parameters, signed cookies and the
+// The module's rules: user names, canonical parameters, signed cookies and the
 // MFA server's signed answer.
 public class RulesTests
 {

@@ -173,6 +173,6 @@ public class IDMOWAModule : IDMIISModule
         context.Response.SetCookie(primaryAuthncookie);
 
     }
-    #endregion /LogonuserIDP Members
+    #endregion /IDMOWAModule members
 }
 }
